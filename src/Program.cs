@@ -34,7 +34,7 @@ namespace LiveIDSkyDriveApp
         private Regex r;
 
         string skydriveurl = "http://cid-{0}.skydrive.live.com/";
-        string skydrivehome = "https://cid-{0}.skydrive.live.com/home.aspx";
+        string skydrivehome = Properties.Settings.Default.SkydriveHome;
         string cid = "";
         string user = "";
 
@@ -301,6 +301,7 @@ namespace LiveIDSkyDriveApp
                 theStream = theResponse.GetResponseStream();
                 sr = new System.IO.StreamReader(theStream);
                 source = sr.ReadToEnd();
+                theResponse.Close();
             }
             catch (Exception ex)
             {

@@ -1,30 +1,53 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Configuration;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using SkyDrive;
 using Xunit;
 
 namespace LiveIDSkyDriveApp.Tests
 {
     /// <summary>
-    /// Starts the program through its own Main on a UI thread and works its window as a user
-    /// would. Message boxes are closed as they come, and their texts kept in Messages.
+    /// Starts the program through its own Main and works its window as a user would. Message
+    /// boxes are closed as they come, and their texts kept in Messages. Every start runs on one
+    /// UI thread: Mono posts each BackgroundWorker's completion through a control made on the
+    /// first thread that ran a window.
     /// </summary>
     class RunningApp : IDisposable
     {
+        private static BlockingCollection<Action> starts = new BlockingCollection<Action>();
         public frmMain Form;
         public List<string> Messages = new List<string>();
-        private Thread ui;
+        private ManualResetEvent ended = new ManualResetEvent(false);
+
+        static RunningApp()
+        {
+            Thread ui = new Thread(() =>
+            {
+                foreach (Action start in starts.GetConsumingEnumerable())
+                {
+                    start();
+                }
+            });
+            ui.IsBackground = true;
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+        }
 
         public RunningApp()
         {
-            ui = new Thread(() => typeof(frmMain).Assembly.EntryPoint.Invoke(null, null));
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
+            starts.Add(() =>
+            {
+                typeof(frmMain).Assembly.EntryPoint.Invoke(null, null);
+                ended.Set();
+            });
             Until(() => (Form = Application.OpenForms.OfType<frmMain>().FirstOrDefault()) != null && Form.IsHandleCreated);
         }
 
@@ -43,9 +66,20 @@ namespace LiveIDSkyDriveApp.Tests
             return On(() => Form.Controls[control].Enabled);
         }
 
-        public TreeNode Root
+        /// <summary>The tree as indented lines, one node a line.</summary>
+        public string Tree
         {
-            get { return On(() => ((TreeView)Form.Controls["treeView1"]).Nodes[0]); }
+            get { return On(() => Dump(((TreeView)Form.Controls["treeView1"]).Nodes, "")); }
+        }
+
+        private static string Dump(TreeNodeCollection nodes, string indent)
+        {
+            StringBuilder text = new StringBuilder();
+            foreach (TreeNode node in nodes)
+            {
+                text.Append(indent + node.Text + "\n" + Dump(node.Nodes, indent + "  "));
+            }
+            return text.ToString();
         }
 
         /// <summary>Clicks a button, then waits until the loading is done and no message box is open.</summary>
@@ -66,7 +100,7 @@ namespace LiveIDSkyDriveApp.Tests
 
         private static void Until(Func<bool> done)
         {
-            for (DateTime end = DateTime.Now.AddSeconds(60); !done(); Thread.Sleep(50))
+            for (DateTime end = DateTime.Now.AddSeconds(15); !done(); Thread.Sleep(50))
             {
                 if (DateTime.Now > end)
                 {
@@ -78,21 +112,41 @@ namespace LiveIDSkyDriveApp.Tests
         public void Dispose()
         {
             Form.Invoke((Action)Form.Close);
-            ui.Join();
+            ended.WaitOne();
         }
     }
 
-    public class FormTests
+    public class FormTests : IDisposable
     {
-        /// <summary>The tree as indented lines, one node a line.</summary>
-        private static string Dump(TreeNode node, string indent = "")
+        private const string Cid = "1a2b3c4d5e6f7a8b";
+        private const string SampleTree = "SkyDrive\n  Sample User\n"
+            + "    Music\n      song list.txt\n"
+            + "    My Docs\n      /Trip Plans\n        /Maps\n          route.txt\n        day one.txt\n      report.txt\n"
+            + "    Shared\n      /Photos\n        cat.txt\n";
+        private static string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample");
+        private SkyDriveServer server;
+
+        public FormTests()
         {
-            StringBuilder text = new StringBuilder(indent + node.Text + "\n");
-            foreach (TreeNode child in node.Nodes)
-            {
-                text.Append(Dump(child, indent + "  "));
-            }
-            return text.ToString();
+            // Mono's settings provider reads no .config without an entry assembly, so the home
+            // setting that stubs/skydrive.config gives the start is set here; the proxy comes from it.
+            Type settings = typeof(frmMain).Assembly.GetType("LiveIDSkyDriveApp.Properties.Settings");
+            ((ApplicationSettingsBase)settings.GetProperty("Default").GetValue(null))["SkydriveHome"] = "http://cid-{0}.skydrive.live.com/home.aspx";
+            Serve(sample);
+            Environment.SetEnvironmentVariable("LIVEID_USER", "sample@example.com");
+            Environment.SetEnvironmentVariable("LIVEID_CID", Cid);
+        }
+
+        /// <summary>Starts the SkyDrive stand-in on the port that the test's .config names.</summary>
+        private void Serve(string folder)
+        {
+            server = new SkyDriveServer(8089, Cid, "Sample User", folder);
+            server.Start();
+        }
+
+        public void Dispose()
+        {
+            server.Stop();
         }
 
         [Fact]
@@ -104,8 +158,95 @@ namespace LiveIDSkyDriveApp.Tests
                 Assert.Equal("Not signed in", app.Text("lblInfo"));
                 Assert.Equal("&Sign in", app.Text("btnSignIn"));
                 Assert.False(app.Enabled("btnCheck"));
-                Assert.Equal("SkyDrive\n", app.On(() => Dump(app.Root)));
-                Assert.Equal(1, app.On(() => ((TreeView)app.Form.Controls["treeView1"]).Nodes.Count));
+                Assert.Equal("SkyDrive\n", app.Tree);
+            }
+        }
+
+        [Fact]
+        public void SignInLoadsEveryPublicFolderAndFile()
+        {
+            using (RunningApp app = new RunningApp())
+            {
+                app.Click("btnSignIn");
+                Assert.Empty(app.Messages);
+                Assert.Equal("Signed in as: sample@example.com", app.Text("lblInfo"));
+                Assert.Equal("&Sign Out", app.Text("btnSignIn"));
+                Assert.True(app.Enabled("btnCheck"));
+                Assert.Equal(SampleTree, app.Tree);
+            }
+        }
+
+        [Fact]
+        public void SignInWithNoAccountSetFails()
+        {
+            Environment.SetEnvironmentVariable("LIVEID_CID", null);
+            using (RunningApp app = new RunningApp())
+            {
+                app.Click("btnSignIn");
+                Assert.Equal(new[] { "Authentication failed" }, app.Messages);
+                Assert.Equal("Not signed in", app.Text("lblInfo"));
+                Assert.Equal("SkyDrive\n", app.Tree);
+            }
+        }
+
+        [Fact]
+        public void RefreshShowsAFolderAddedOnDisk()
+        {
+            using (RunningApp app = new RunningApp())
+            {
+                app.Click("btnSignIn");
+                string added = Directory.CreateDirectory(Path.Combine(sample, "New Folder")).FullName;
+                try
+                {
+                    app.Click("btnCheck");
+                }
+                finally
+                {
+                    Directory.Delete(added);
+                }
+                Assert.Equal(SampleTree.Replace("    Shared\n", "    New Folder\n    Shared\n"), app.Tree);
+            }
+        }
+
+        [Fact]
+        public void SignOutEmptiesTheTree()
+        {
+            using (RunningApp app = new RunningApp())
+            {
+                app.Click("btnSignIn");
+                app.Click("btnSignIn");
+                Assert.Equal("Not signed in", app.Text("lblInfo"));
+                Assert.Equal("&Sign In", app.Text("btnSignIn"));
+                Assert.False(app.Enabled("btnCheck"));
+                Assert.Equal("SkyDrive\n", app.Tree);
+            }
+        }
+
+        [Fact]
+        public void AnAccountWithNoPublicFoldersIsTold()
+        {
+            server.Stop();
+            Serve(Path.Combine(sample, "Music"));
+            using (RunningApp app = new RunningApp())
+            {
+                app.Click("btnSignIn");
+                Assert.Equal(new[] { "Sorry, you do not have any public folders to show" }, app.Messages);
+                Assert.True(app.Enabled("btnSignIn") && app.Enabled("btnCheck"));
+                Assert.Equal("SkyDrive\n", app.Tree);
+            }
+        }
+
+        [Fact]
+        public void AStandInThatIsNotRunningShowsTheError()
+        {
+            server.Stop();
+            using (RunningApp app = new RunningApp())
+            {
+                app.Click("btnSignIn");
+                Assert.Equal(2, app.Messages.Count);
+                Assert.StartsWith("There was an error: ", app.Messages[0]);
+                Assert.Equal("Sorry, you do not have any public folders to show", app.Messages[1]);
+                Assert.Equal("SkyDrive\n", app.Tree);
             }
         }
     }

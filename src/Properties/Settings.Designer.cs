@@ -12,5 +12,14 @@ namespace LiveIDSkyDriveApp.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://cid-{0}.skydrive.live.com/home.aspx")]
+        public string SkydriveHome {
+            get {
+                return ((string)(this["SkydriveHome"]));
+            }
+        }
     }
 }
