@@ -231,7 +231,7 @@ namespace LiveIDSkyDriveApp
 
                     if (val.Contains("livefilestore.com") && !isFolderLink)
                     {
-                        parentnode.Name = val.Substring(6, val.IndexOf("?download") + 2); //this is so we can open only folders with stuff in 'em
+                        parentnode.Name = val.Substring(6, val.IndexOf("?download") + 3); //this is so we can open only folders with stuff in 'em
                         isFolderLink = true;
                     }
                     else

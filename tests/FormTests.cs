@@ -249,5 +249,33 @@ namespace LiveIDSkyDriveApp.Tests
                 Assert.Equal("SkyDrive\n", app.Tree);
             }
         }
+
+        [Fact]
+        public void FoldersWithFilesAndFilesHoldTheirDownloadLinks()
+        {
+            using (RunningApp app = new RunningApp())
+            {
+                app.Click("btnSignIn");
+                TreeView tree = (TreeView)app.Form.Controls["treeView1"];
+                LinkLabel link = (LinkLabel)app.Form.Controls["linkLabel1"];
+                TreeNode user = app.On(() => tree.Nodes[0].Nodes[0]);
+                string files = "http://public.livefilestore.com/" + Cid + "/";
+                Assert.Equal(files + "My Docs.zip?download", app.On(() => user.Nodes[1].Name));
+                Assert.Equal(files + "My Docs/Trip Plans/day one.txt?download", app.On(() => user.Nodes[1].Nodes[0].Nodes[1].Name));
+                Assert.Equal("http://cid-" + Cid + ".skydrive.live.com/browse.aspx/Shared", app.On(() => user.Nodes[2].Name));
+
+                // A Name that is no absolute http(s) URL is not handed to the shell.
+                app.On(() =>
+                {
+                    user.Nodes[2].Name = "browse.aspx/Shared";
+                    typeof(TreeView).GetMethod("OnNodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(tree, new object[] { new TreeNodeMouseClickEventArgs(user.Nodes[2], MouseButtons.Left, 1, 0, 0) });
+                    typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+                    return true;
+                });
+                Assert.True(app.Enabled("linkLabel1"));
+            }
+        }
     }
 }
