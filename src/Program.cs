@@ -297,11 +297,12 @@ namespace LiveIDSkyDriveApp
                 System.IO.Stream theStream = null;
                 System.IO.StreamReader sr = null;
                 WebRequest theRequest = System.Net.WebRequest.Create(link);
-                WebResponse theResponse = theRequest.GetResponse();
-                theStream = theResponse.GetResponseStream();
-                sr = new System.IO.StreamReader(theStream);
-                source = sr.ReadToEnd();
-                theResponse.Close();
+                using (WebResponse theResponse = theRequest.GetResponse())
+                using (theStream = theResponse.GetResponseStream())
+                using (sr = new System.IO.StreamReader(theStream))
+                {
+                    source = sr.ReadToEnd();
+                }
             }
             catch (Exception ex)
             {
