@@ -71,8 +71,9 @@ namespace LiveIDSkyDriveApp
             catch (Exception ex)
             {
                 MessageBox.Show("Failed to initialise for the following reason: " + ex.Message, "Big Fat Hairy Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                // If the identity cannot be created, the rest of the setup (labels, root node) is
-                // skipped.
+                // If the identity cannot be created, sign-in is turned off and the rest of the setup
+                // (labels, root node) is skipped.
+                btnSignIn.Enabled = false;
                 return;
             }
 
