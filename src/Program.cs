@@ -176,6 +176,10 @@ namespace LiveIDSkyDriveApp
         private void HandlesWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             Invoke(new ShowHide(ShowHideSpinner), false);
+            if (e.Error != null)
+            {
+                MessageBox.Show("There was an error: " + e.Error.Message, "Big Fat Hairy Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         #endregion
