@@ -279,7 +279,7 @@ namespace LiveIDSkyDriveApp
 
                                             // This recurses into every child link found. The depth
                                             // follows how deeply folders are nested.
-                                            AddNode(val, n);
+                                            AddNode(group.Value, n);
                                         }
 
                                     }

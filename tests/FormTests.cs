@@ -120,7 +120,7 @@ namespace LiveIDSkyDriveApp.Tests
     {
         private const string Cid = "1a2b3c4d5e6f7a8b";
         private const string SampleTree = "SkyDrive\n  Sample User\n"
-            + "    Music\n      song list.txt\n"
+            + "    Music\n      Track #1.txt\n      song list.txt\n"
             + "    My Docs\n      /Trip Plans\n        /Maps\n          route.txt\n        day one.txt\n      report.txt\n"
             + "    Shared\n      /Photos\n        cat.txt\n";
         private static string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample");
