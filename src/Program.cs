@@ -299,12 +299,10 @@ namespace LiveIDSkyDriveApp
             // treat that as a page with no links.
             try
             {
-                System.IO.Stream theStream = null;
-                System.IO.StreamReader sr = null;
-                WebRequest theRequest = System.Net.WebRequest.Create(link);
+                WebRequest theRequest = WebRequest.Create(link);
                 using (WebResponse theResponse = theRequest.GetResponse())
-                using (theStream = theResponse.GetResponseStream())
-                using (sr = new System.IO.StreamReader(theStream))
+                using (Stream theStream = theResponse.GetResponseStream())
+                using (StreamReader sr = new StreamReader(theStream))
                 {
                     source = sr.ReadToEnd();
                 }
