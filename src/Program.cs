@@ -58,8 +58,8 @@ namespace LiveIDSkyDriveApp
             getFolders = new BackgroundWorker();
             getFolders.WorkerReportsProgress = false;
             getFolders.WorkerSupportsCancellation = false;
-            getFolders.RunWorkerCompleted += (HandlesWorkerCompleted);
-            getFolders.DoWork += (HandlesDowork);
+            getFolders.RunWorkerCompleted += HandlesWorkerCompleted;
+            getFolders.DoWork += HandlesDowork;
 
             try
             {
